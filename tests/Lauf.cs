@@ -24,8 +24,6 @@ public sealed class Browser : IDisposable
         foreach (var arg in new[] { "--headless", "--no-remote", "--profile", profil, "--remote-debugging-port", port.ToString() })
             start.ArgumentList.Add(arg);
         firefox = Process.Start(start);
-        firefox.OutputDataReceived += (s, e) => { };
-        firefox.ErrorDataReceived += (s, e) => { };
         firefox.BeginOutputReadLine();
         firefox.BeginErrorReadLine();
         var bis = DateTime.UtcNow.AddSeconds(60);

@@ -200,13 +200,13 @@ public class ProgrammTests : IClassFixture<Browser>
     public void Zweites_Programm_abgelehnt_bis_das_erste_endet()
     {
         var erstes = new Lauf(browser.Adresse);
-        p(erstes);
+        steuert(erstes);
         using (var zweites = new Lauf(browser.Adresse))
             Assert.StartsWith("Fehler: Der LANVEDOR Browser hat die Steuerung abgelehnt: ", zweites.Werkzeug("lanvedor_tabs", null, true));
         erstes.Dispose();
         using var drittes = new Lauf(browser.Adresse);
-        p(drittes);
+        steuert(drittes);
 
-        static void p(Lauf l) => Assert.Contains(" | ", l.Werkzeug("lanvedor_tabs"));
+        static void steuert(Lauf l) => Assert.Contains(" | ", l.Werkzeug("lanvedor_tabs"));
     }
 }
