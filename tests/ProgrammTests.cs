@@ -120,6 +120,9 @@ public class ProgrammTests : IClassFixture<Browser>
         Assert.Equal("hidden", p.Werkzeug("lanvedor_skript", new { kontext = hinten, code = "document.visibilityState" }));
         p.Werkzeug("lanvedor_klicken", new { kontext = hinten, ziel = "#knopf" });
         Assert.Equal("geklickt", p.Werkzeug("lanvedor_skript", new { kontext = hinten, code = "aus.textContent" }));
+        // HTMLElement.click() kennt kein doppelt: der Doppelklick bleibt hier ein einfacher Klick.
+        p.Werkzeug("lanvedor_klicken", new { kontext = hinten, ziel = "Zweimal", doppelt = true });
+        Assert.Equal("geklickt", p.Werkzeug("lanvedor_skript", new { kontext = hinten, code = "aus.textContent" }));
     }
 
     [Fact]
