@@ -48,13 +48,15 @@ internal static class Programm
     /// Only elements at least 2x2 px that are not hidden, not display:none and not fully
     /// transparent get a number. The number is written into data-lanvedor-nr so ElementJs can find
     /// it later. Counting stops at 400. The doubled quotes are verbatim-string escaping and yield
-    /// [contenteditable=""].
+    /// [contenteditable=""]. Numbers from an earlier run are removed first, so none is left on an
+    /// element that is no longer counted.
     /// </summary>
     private const string ELEMENTE_JS =
     @"(() => {
   const sel = 'a[href],button,input:not([type=hidden]),textarea,select,[role=button],[role=link],[role=tab],[role=menuitem],[role=checkbox],[contenteditable=""""],[contenteditable=true],summary,label[for]';
   const liste = [];
   let nr = 0;
+  for (const alt of document.querySelectorAll('[data-lanvedor-nr]')) alt.removeAttribute('data-lanvedor-nr');
   for (const el of document.querySelectorAll(sel)) {
     const r = el.getBoundingClientRect();
     if (r.width < 2 || r.height < 2) continue;

@@ -65,6 +65,9 @@ class Bidi
         try { ws.Dispose(); } catch { }
         ws = null;
         Sitzung = null;
+        // A pending receive or a partial message of the old socket must not reach the next one.
+        wartend = null;
+        angefangen = null;
     }
 
     /// <summary>

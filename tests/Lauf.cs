@@ -16,9 +16,10 @@ public sealed class Browser : IDisposable
     readonly string profil = Directory.CreateTempSubdirectory("lanvedor-profil").FullName;
     public readonly string Adresse;
 
-    public Browser()
+    public Browser() : this(FreierPort()) { }
+
+    internal Browser(int port)
     {
-        int port = FreierPort();
         Adresse = "ws://127.0.0.1:" + port + "/session";
         var start = new ProcessStartInfo("firefox-esr") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in new[] { "--headless", "--no-remote", "--profile", profil, "--remote-debugging-port", port.ToString() })

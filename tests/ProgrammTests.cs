@@ -108,6 +108,10 @@ public class ProgrammTests : IClassFixture<Browser>
         Assert.Equal("doppelt", aus());
         Assert.StartsWith("Geklickt: Punkt 350,150.", p.Werkzeug("lanvedor_klicken", new { x = 350, y = 150 }));
         Assert.Equal("punkt 350,150", aus());
+        // Neu gezaehlt, nachdem Knopf verschwunden ist: Nummer 1 ist jetzt Zweimal.
+        p.Werkzeug("lanvedor_skript", new { code = "knopf.style.display = 'none'" });
+        Assert.StartsWith("1 button: Zweimal\n", p.Werkzeug("lanvedor_elemente"));
+        Assert.StartsWith("Geklickt: button \"Zweimal\".", p.Werkzeug("lanvedor_klicken", new { ziel = "1" }));
         Assert.Equal("Geklickt: a \"Weiter\". Seite jetzt: Zweite (" + ZWEITE + ")", p.Werkzeug("lanvedor_klicken", new { ziel = "weiter" }));
     }
 
@@ -192,11 +196,16 @@ public class ProgrammTests : IClassFixture<Browser>
     }
 
     [Fact]
-    public void Browser_nicht_erreichbar()
+    public void Browser_nicht_erreichbar_und_nach_Neustart_wieder_da()
     {
-        string adresse = "ws://127.0.0.1:" + Browser.FreierPort() + "/session";
+        int port = Browser.FreierPort();
+        string adresse = "ws://127.0.0.1:" + port + "/session";
         using var p = new Lauf(adresse);
         Assert.StartsWith("Fehler: Der LANVEDOR Browser ist nicht erreichbar (" + adresse + ").", p.Werkzeug("lanvedor_tabs", null, true));
+        using (var weg = new Browser(port)) p.Werkzeug("lanvedor_tabs");
+        Assert.Equal("Fehler: Verbindung zum LANVEDOR Browser getrennt", p.Werkzeug("lanvedor_tabs", null, true));
+        using var wieder = new Browser(port);
+        Assert.Contains(" | ", p.Werkzeug("lanvedor_tabs"));
     }
 
     [Fact]
