@@ -8,7 +8,8 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Headless Firefox ESR als Ersatz fuer den LANVEDOR Browser, einmal fuer alle Tests gestartet.
+/// Headless Firefox ESR als Ersatz fuer den LANVEDOR Browser, einmal fuer alle Tests gestartet;
+/// der Test zum Neustart startet eigene auf festem Port.
 /// </summary>
 public sealed class Browser : IDisposable
 {
