@@ -160,7 +160,7 @@ internal static class Programm
                 Bereit();
                 object ergebnis = Ausfuehren(name, a);
                 object[] teile = ergebnis is BildDaten
-                    ? (object[])new object[] { D("type", "image", "data", ((BildDaten)ergebnis).Daten, "mimeType", "image/png") }
+                    ? new object[] { D("type", "image", "data", ((BildDaten)ergebnis).Daten, "mimeType", "image/png") }
                     : new object[] { D("type", "text", "text", Convert.ToString(ergebnis)) };
                 // Tool failures below are returned as a normal result with isError, so the model
                 // reads the message; only an unknown tool name becomes a JSON-RPC error.
@@ -569,7 +569,7 @@ internal static class Programm
                     var el = ElementFinden(ctx, ziel);
                     x = Convert.ToDouble(el["x"], inv); y = Convert.ToDouble(el["y"], inv);
                     beschreibung = el["art"] + " \"" + el["text"] + "\"";
-                    System.Threading.Thread.Sleep(150);
+                    Thread.Sleep(150);
                 }
                 if (!x.HasValue || !y.HasValue) throw new Fehler("ziel oder x/y angeben.");
                 // Seite vor dem Klick merken, um zu erkennen, ob danach neu geladen wird
